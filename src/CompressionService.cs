@@ -68,7 +68,7 @@ public class CompressionService : ICompressionService
         {
             using var sha256 = SHA256.Create();
             var hash = sha256.ComputeHash(data);
-            return Convert.ToBase64String(hash);
+            return Convert.ToHexStringLower(hash);
         }
         catch (Exception ex)
         {
