@@ -69,13 +69,12 @@ public class DatabaseConnectionFactory : IDatabaseConnectionFactory
             UserID = dataSource.User,
             Password = dataSource.Password,
             AllowUserVariables = true,
-            AllowZeroDateTime = true,
             ConvertZeroDateTime = true
         };
 
         if (dataSource.Options != null)
         {
-            if (dataSource.Options.TryGetValue("ssl", out var ssl) && ssl is bool sslValue)
+            if (dataSource.Options.TryGetValue("ssl", out var ssl) && bool.TryParse(ssl?.ToString(), out var sslValue))
             {
                 connectionString.SslMode = sslValue ? MySqlSslMode.Required : MySqlSslMode.None;
             }
@@ -115,12 +114,12 @@ public class DatabaseConnectionFactory : IDatabaseConnectionFactory
                 }
             }
 
-            if (dataSource.Options.TryGetValue("encrypt", out var encrypt) && encrypt is bool encryptValue)
+            if (dataSource.Options.TryGetValue("encrypt", out var encrypt) && bool.TryParse(encrypt?.ToString(), out var encryptValue))
             {
                 connectionString.Encrypt = encryptValue;
             }
 
-            if (dataSource.Options.TryGetValue("trustServerCertificate", out var trust) && trust is bool trustValue)
+            if (dataSource.Options.TryGetValue("trustServerCertificate", out var trust) && bool.TryParse(trust?.ToString(), out var trustValue))
             {
                 connectionString.TrustServerCertificate = trustValue;
             }
