@@ -31,6 +31,7 @@ public class Program
         builder.Services.AddHttpClient<ICheckInService, CheckInService>();
         builder.Services.AddHttpClient<IIngestService, IngestService>();
         builder.Services.AddHttpClient<ILoggingService, LoggingService>();
+        builder.Services.AddHttpClient<IUpdateService, UpdateService>();
 
         builder.Services.AddSingleton<ICompressionService, CompressionService>();
         builder.Services.AddSingleton<IDatabaseConnectionFactory, DatabaseConnectionFactory>();
@@ -38,6 +39,7 @@ public class Program
         builder.Services.AddSingleton<IRetryService, RetryService>();
         builder.Services.AddTransient<IQueryExecutionService, QueryExecutionService>();
         builder.Services.AddTransient<ITaskProcessingService, TaskProcessingService>();
+        builder.Services.AddTransient<IUpdateOrchestrationService, UpdateOrchestrationService>();
 
         builder.Services.AddHostedService<Worker>();
 

@@ -5,25 +5,31 @@ using Microsoft.Extensions.Options;
 namespace ObtaLix;
 
 /// <summary>
-/// Ciclo do agente: check-in no início e a cada CheckInIntervalSeconds, repassando cada tarefa recebida
+/// Ciclo do agente: check-in no início e a cada CheckInIntervalSeconds, atualização oferecida (FlAutoUpdate = 1) e cada tarefa recebida
 /// </summary>
 public class Worker : BackgroundService
 {
     private readonly ILogger<Worker> _logger;
     private readonly ICheckInService _checkInService;
     private readonly ITaskProcessingService _taskProcessingService;
+    private readonly IUpdateOrchestrationService _updateOrchestrationService;
     private readonly AgentSettings _agentSettings;
+    private readonly UpdateSettings _updateSettings;
 
     public Worker(
         ILogger<Worker> logger,
         ICheckInService checkInService,
         ITaskProcessingService taskProcessingService,
-        IOptions<AgentSettings> agentSettings)
+        IUpdateOrchestrationService updateOrchestrationService,
+        IOptions<AgentSettings> agentSettings,
+        IOptions<UpdateSettings> updateSettings)
     {
         _logger = logger;
         _checkInService = checkInService;
         _taskProcessingService = taskProcessingService;
+        _updateOrchestrationService = updateOrchestrationService;
         _agentSettings = agentSettings.Value;
+        _updateSettings = updateSettings.Value;
     }
 
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
@@ -33,6 +39,11 @@ public class Worker : BackgroundService
             try
             {
                 var checkInResponse = await _checkInService.CheckInAsync(stoppingToken);
+
+                if (_updateSettings.FlAutoUpdate == 1 && checkInResponse.Update != null)
+                {
+                    await _updateOrchestrationService.ProcessUpdateAsync(checkInResponse.Update, stoppingToken);
+                }
 
                 foreach (var task in checkInResponse.Tasks)
                 {
