@@ -43,15 +43,13 @@ public class UpdateTests
     {
         _api.Routes["/api/agent/checkin"] = _ => ApiHandler.Json(new
         {
-            tasks = _api.Count("/api/agent/checkin") == 1 ? new[] { new { taskId = "t1", cdCarga = 7, source = new { tipoFonte = "POSTGRES" }, datasets = new[] { new { name = "d1", queries = new[] { new { ordem = 1, sql = "SELECT 1" } } } } } } : new object[0],
+            tasks = _api.Count("/api/agent/checkin") == 1 ? new[] { WorkerTests.FailingTask } : new object[0],
             update = new { version = "99.0", downloadUrl = "http://localhost/updates/package.zip", sha256 = "00" }
         });
         _api.Routes["/updates/package.zip"] = _ => new HttpResponseMessage { Content = new ByteArrayContent(new byte[] { 1, 2, 3 }) };
         using var host = _api.BuildHost($"--UpdateSettings:FlAutoUpdate={flAutoUpdate}");
 
-        await host.StartAsync();
-        for (var i = 0; i < 100 && _api.Count("/api/ingest/runs/run-1/error") == 0; i++) await Task.Delay(100);
-        await host.StopAsync();
+        await WorkerTests.RunUntil(host, () => _api.Count("/api/ingest/runs/run-1/error") > 0);
 
         Assert.Equal(flAutoUpdate, _api.Count("/updates/package.zip"));
         var updatePath = host.Services.GetRequiredService<IOptions<UpdateSettings>>().Value.UpdatePath;
