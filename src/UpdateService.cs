@@ -144,15 +144,37 @@ public class UpdateService : IUpdateService
             _logger.LogInformation("Backup da pasta do app criado em {BackupPath}", backupPath);
 
             // Os arquivos em uso pelo processo são movidos para o lado antes da cópia dos novos
-            foreach (var file in Directory.GetFiles(extractPath, "*", SearchOption.AllDirectories))
+            var replaced = new List<string>();
+            try
             {
-                var target = Path.Combine(appPath, Path.GetRelativePath(extractPath, file));
-                Directory.CreateDirectory(Path.GetDirectoryName(target)!);
-                if (File.Exists(target))
+                foreach (var file in Directory.GetFiles(extractPath, "*", SearchOption.AllDirectories))
                 {
-                    File.Move(target, target + ".old", true);
+                    var target = Path.Combine(appPath, Path.GetRelativePath(extractPath, file));
+                    Directory.CreateDirectory(Path.GetDirectoryName(target)!);
+                    if (File.Exists(target))
+                    {
+                        File.Move(target, target + ".old", true);
+                    }
+                    replaced.Add(target);
+                    File.Copy(file, target);
                 }
-                File.Copy(file, target);
+            }
+            catch
+            {
+                // Falha no meio da troca: os arquivos já trocados voltam do backup
+                foreach (var target in replaced)
+                {
+                    var backup = Path.Combine(backupPath, Path.GetRelativePath(appPath, target));
+                    if (File.Exists(backup))
+                    {
+                        File.Copy(backup, target, true);
+                    }
+                    else if (File.Exists(target))
+                    {
+                        File.Delete(target);
+                    }
+                }
+                throw;
             }
 
             // Reiniciar com os mesmos argumentos e parar este host

@@ -1,3 +1,4 @@
+using System.IO.Compression;
 using System.Security.Cryptography;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
@@ -34,6 +35,24 @@ public class UpdateTests
 
         Assert.True(await updates.ValidateUpdateAsync(file, Convert.ToHexStringLower(SHA256.HashData(new byte[] { 1, 2, 3 }))));
         Assert.False(await updates.ValidateUpdateAsync(file, Convert.ToHexStringLower(SHA256.HashData(new byte[] { 1, 2 }))));
+    }
+
+    [Fact]
+    public async Task Update_ACopyThatFailsPartwayRestoresTheReplacedFilesFromTheBackup()
+    {
+        using var host = _api.BuildHost();
+        var app = AppContext.BaseDirectory;
+        var package = Directory.CreateTempSubdirectory().FullName;
+        Directory.CreateDirectory(Path.Combine(package, "update-test-dir"));
+        File.WriteAllText(Path.Combine(package, "update-test.txt"), "new");
+        File.WriteAllText(Path.Combine(package, "update-test-dir", "update-test"), "new");
+        ZipFile.CreateFromDirectory(package, package + ".zip");
+        File.WriteAllText(Path.Combine(app, "update-test.txt"), "old");
+        Directory.CreateDirectory(Path.Combine(app, "update-test-dir", "update-test"));
+
+        await Assert.ThrowsAnyAsync<IOException>(() => host.Services.GetRequiredService<IUpdateService>().ApplyUpdateAsync(package + ".zip"));
+
+        Assert.Equal("old", File.ReadAllText(Path.Combine(app, "update-test.txt")));
     }
 
     [Theory]
