@@ -20,7 +20,7 @@ public class QueryExecutionService : IQueryExecutionService
     }
 
     public async Task<List<Dictionary<string, object>>> ExecuteQueryAsync(
-        ObtaLix.Models.DataSourceInfo dataSource, 
+        DataSourceInfo dataSource, 
         string query, 
         Dictionary<string, object>? parameters = null, 
         CancellationToken cancellationToken = default)
@@ -70,7 +70,7 @@ public class QueryExecutionService : IQueryExecutionService
                 $"Banco: {dataSource.Database}\nRegistros: {results.Count}",
                 default);
             
-            return await Task.FromResult(results);
+            return results;
         }
         catch (Exception ex)
         {
@@ -95,7 +95,7 @@ public class QueryExecutionService : IQueryExecutionService
     }
 
     public async Task<List<Dictionary<string, object>>> ExecuteDatasetQueriesAsync(
-        ObtaLix.Models.DataSourceInfo dataSource, 
+        DataSourceInfo dataSource, 
         List<QueryInfo> queries, 
         Dictionary<string, object>? parameters = null, 
         CancellationToken cancellationToken = default)
