@@ -1,5 +1,6 @@
+using System.Net.Http.Headers;
 using System.Text;
-using System.Net.Http.Json;
+using System.Text.Json;
 using ObtaLix.Config;
 using Microsoft.Extensions.Options;
 
@@ -58,11 +59,11 @@ public class LoggingService : ILoggingService
             var request = new HttpRequestMessage(HttpMethod.Post, url)
             {
                 Content = new StringContent(
-                    System.Text.Json.JsonSerializer.Serialize(logData),
+                    JsonSerializer.Serialize(logData),
                     Encoding.UTF8,
                     "application/json")
             };
-            request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue(
+            request.Headers.Authorization = new AuthenticationHeaderValue(
                 "Bearer", _authService.GetAccessToken());
 
             var response = await _httpClient.SendAsync(request, cancellationToken);
