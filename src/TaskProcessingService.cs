@@ -67,9 +67,9 @@ namespace ObtaLix.Services
                 // Preparar parâmetros de data
                 var parameters = new Dictionary<string, object>();
                 if (!string.IsNullOrEmpty(task.FromDate))
-                    parameters["FROM_DATE"] = task.FromDate!;
+                    parameters["FROM_DATE"] = task.FromDate;
                 if (!string.IsNullOrEmpty(task.ToDate))
-                    parameters["TO_DATE"] = task.ToDate!;
+                    parameters["TO_DATE"] = task.ToDate;
 
                 // Iniciar run no servidor de ingestão
                 var startRunResponse = await _ingestService.StartRunAsync(
